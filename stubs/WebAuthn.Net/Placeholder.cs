@@ -1,0 +1,1 @@
+namespace WebAuthn.Net; internal static class Placeholder { }
