@@ -46,7 +46,7 @@ public class PasskeysPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     /// </summary>
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Admin/Passkeys/Configure";
+        return $"{_webHelper.GetStoreLocation()}Admin/PasskeysSettings/Configure";
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ public class PasskeysPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             zones.Add(PublicWidgetZones.LoginBottom);
 
             if (_PasskeysSettings.EnablePopUpPageMessage)
-                zones.Add(PublicWidgetZones.BodyStartHtmlTagAfter);
+                zones.Add(PublicWidgetZones.BodyEndHtmlTagBefore);
             else
                 zones.Add(PublicWidgetZones.RegisterBottom);
 

@@ -11,4 +11,15 @@ public static class PluginLog
     public static string SystemName3 => "F7BfFhzYj/NnpY5pDXjqcGX2oktj6Un6lTg0Tv3wc+iOZrSSLO+W5tMsw1sqlWJm9ew1PUJ60fer11WwYOV0ykQ6TXFB8pbKyw==";
     public static string Folder => "wtqYoH3V5CE9P2V7OdJAQnEym0gCv6XaqNOnlEny63wUb6n1i9PBmW1Ijd3zHP9+TUgHyAft0xmGveYr1So4q5qYURBG8mK9n+85gwMgIeOhd0dR";
     public static DateTime NopCommerceReleaseDate => new DateTime(2026, 10, 27);
+
+    /// <summary>
+    /// Sub folders of the plugin folder
+    /// </summary>
+    public static class SubFolders
+    {
+        /// <summary>
+        /// Folder of the theme views
+        /// </summary>
+        public const string Themes = "Themes";
+    }
 }

@@ -108,7 +108,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
 
             SetCookies();
 
-            return await ViewAsync(await ResolveViewPathHelper.GetThemesPathAsync($"SolicitationMessagePopUp"), model);
+            return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"SolicitationMessagePopUp"), model);
         }
 
         #endregion
@@ -175,7 +175,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
 
             if (widgetZone == PublicWidgetZones.LoginBottom)
             {
-                return await ViewAsync(await ResolveViewPathHelper.GetThemesPathAsync($"LoginButton"));
+                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"LoginButton"));
             }
 
             var currentCustomer = await _workContext.GetCurrentCustomerAsync();
@@ -187,7 +187,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
 
             if (widgetZone == PublicWidgetZones.AccountNavigationAfter)
             {
-                return await ViewAsync(await ResolveViewPathHelper.GetThemesPathAsync($"CustomerPasskey"));
+                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"CustomerPasskey"));
             }
 
             var store = await _storeContext.GetCurrentStoreAsync();
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
                 var model = new SolicitationMessageModel();
                 model.SolicitationMessage = solicitationMessage;
 
-                return await ViewAsync(await ResolveViewPathHelper.GetThemesPathAsync($"SolicitationMessage"),model);
+                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"SolicitationMessage"),model);
             }
 
             return await PopUpMessageAsync();

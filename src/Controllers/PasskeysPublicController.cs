@@ -151,7 +151,7 @@ public class PasskeysPublicController : BasePublicController
                 .PrepareCustomerPasskeysModelAsync(
                     customer.Id, store.Id);
 
-        string viewPath = await ResolveViewPathHelper.GetThemesPathAsync("Passkeys");
+        string viewPath = await ResolveViewPathHelper.GetViewPathAsync("Passkeys");
 
         return View(viewPath, model);
     }

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Data
         /// </summary>
         public Dictionary<Type, string> TableNames => new()
         {
-            { typeof(PasskeysCredentialRecord), $"dbo.{nameof(PasskeysCredentialRecord)}" },
+            { typeof(PasskeysCredentialRecord), nameof(PasskeysCredentialRecord) },
         };
 
         /// <summary>

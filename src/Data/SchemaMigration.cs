@@ -36,6 +36,10 @@ public class SchemaMigration : Migration
     public override void Down()
     {
         RemoveOldTableIfExists();
+
+        var tableName = NameCompatibilityManager.GetTableName(typeof(PasskeysCredentialRecord));
+        if (Schema.Table(tableName).Exists())
+            Delete.Table(tableName);
     }
 
     #endregion

@@ -35,12 +35,11 @@ namespace MelveVo.Plugin.Misc.Passkeys.Infrastructure
             services.AddTransient<FidoMetadataResilienceHandler>();
 
             services.AddWebAuthnSqlServer(
-                    connectionString: null,
-                    configureBuilder: builder =>
+                    configureFidoHttpClientBuilder: builder =>
                     {
                         builder.AddHttpMessageHandler<FidoMetadataResilienceHandler>();
                     },
-                    setupBackgroundIngestHostedService: options =>
+                    configureBackgroundIngest: options =>
                     {
                         options.ThrowExceptionOnFailure = false;
                         options.IngestInterval = TimeSpan.FromDays(7);

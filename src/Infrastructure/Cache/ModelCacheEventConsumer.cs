@@ -14,12 +14,12 @@ namespace MelveVo.Plugin.Misc.Passkeys.Infrastructure.Cache
 
         #region Themes
 
-        public static CacheKey THEMES_PATH_CacheKey => new("THEMES_PATH");
+        public static CacheKey THEMES_PATH_CacheKey => new("THEMES_PATH.{0}-{1}");
         #endregion
 
         #region Passkeys
 
-        public static CacheKey Passkeys_Exists_CacheKey => new("PASSKEYS_EXISTS");
+        public static CacheKey Passkeys_Exists_CacheKey => new(Passkeys_Pattern_PrefixCacheKey + "PASSKEYS_EXISTS.{0}-{1}", Passkeys_Pattern_PrefixCacheKey);
 
         #endregion
     }

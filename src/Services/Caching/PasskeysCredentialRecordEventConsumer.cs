@@ -15,6 +15,6 @@ public class PasskeysCredentialRecordEventConsumer : CacheEventConsumer<Passkeys
     /// <param name="entity">Entity</param>
     protected override async Task ClearCacheAsync(PasskeysCredentialRecord entity)
     {
-        await RemoveByPrefixAsync(ModelCacheEventConsumer.Passkeys_ALL_PREFIX);
+        await RemoveByPrefixAsync(ModelCacheEventConsumer.Passkeys_Pattern_PrefixCacheKey);
     }
 }

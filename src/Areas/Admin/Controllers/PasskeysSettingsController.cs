@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
         private readonly Nop.Core.IStoreContext _storeContext;
         private readonly TestDataPlugin _testData;
         private bool showDebugInfo;
-        private readonly Logger.FNSLogger _logger;
+        private readonly Logger.ZENDATRALogger _logger;
         private static bool localeResourcesInitialized;
 
         public PasskeysSettingsController(
@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
             INotificationService notificationService,
             Nop.Core.IStoreContext storeContext,
             TestDataPlugin vsn,
-            Logger.FNSLogger fnsLogger)
+            Logger.ZENDATRALogger fnsLogger)
         {
             _settingService = settingService;
             _staticCacheManager = staticCacheManager;
@@ -171,7 +171,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
         public IActionResult ClearLogFile()
         {
             _logger.ClearLogFile();
-            return RedirectToAction("Configure", "FNSAuthMethods", new { area = AreaNames.ADMIN });
+            return RedirectToAction("Configure", "PasskeysSettings", new { area = AreaNames.ADMIN });
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
@@ -182,7 +182,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
             {
                 return File(bytes, "text/plain", Path.GetFileName(_logger.GetLogFilePath()));
             }
-            return RedirectToAction("Configure", "FNSAuthMethods", new { area = AreaNames.ADMIN });
+            return RedirectToAction("Configure", "PasskeysSettings", new { area = AreaNames.ADMIN });
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
@@ -204,7 +204,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
             {
                 ShowMessage("Logic.Trial.Extended", true);
             }
-            return RedirectToAction("Configure", "FNSAuthMethods", new { area = AreaNames.ADMIN });
+            return RedirectToAction("Configure", "PasskeysSettings", new { area = AreaNames.ADMIN });
         }
     }
 }

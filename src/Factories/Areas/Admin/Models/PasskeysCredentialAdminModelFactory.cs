@@ -106,9 +106,9 @@ namespace MelveVo.Plugin.Misc.Passkeys.Factories.Areas.Admin.Models
                 : (DateTime?)_dateTimeHelper.ConvertToUtcTime(searchModel.SearchEndDate.Value, await _dateTimeHelper.GetCurrentTimeZoneAsync()).AddDays(1);
 
             //get passkeys credential records
-            var passkeysCredentialRecords = await _passkeysCredentialService.SearchPasskeysCredentialRecordsAsync(createdOnFromValue: createdOnFromValue,
-                createdOnToValue: createdOnToValue,
-                searchStoreId: searchModel.SearchStoreId,
+            var passkeysCredentialRecords = await _passkeysCredentialService.SearchPasskeysCredentialRecordsAsync(createdFromUtc: createdOnFromValue,
+                createdToUtc: createdOnToValue,
+                storeId: searchModel.SearchStoreId,
                 pageIndex: searchModel.Page - 1,
                 pageSize: searchModel.PageSize);
 

@@ -1,1 +1,0 @@
-namespace WebAuthn.Net; internal static class Placeholder { }
