@@ -4,7 +4,7 @@ namespace Nop.Web;
 
 public static class LicenceServerStandIn
 {
-    public static void MapLicenceServerStandIn(this IEndpointRouteBuilder endpoints) =>
-        endpoints.Map("/licence-server/{**action}", (string action) =>
-            Results.Json(new { error = $"Refused: this stand-in licence server grants nothing ({action})." }, statusCode: StatusCodes.Status403Forbidden));
+	public static void MapLicenceServerStandIn(this IEndpointRouteBuilder endpoints) =>
+		endpoints.Map("/licence-server/{**action}", (string action) =>
+			Results.Json(new { error = $"Refused: this stand-in licence server grants nothing ({action})." }, statusCode: StatusCodes.Status403Forbidden));
 }

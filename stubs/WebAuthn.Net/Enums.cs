@@ -10,13 +10,10 @@ namespace WebAuthn.Net.Models.Protocol.Enums
     /// <summary>Authenticator attachment ("platform", "cross-platform").</summary>
     public enum AuthenticatorAttachment { Platform = 0, CrossPlatform = 1 }
 
-    /// <summary>Resident (discoverable) key requirement.</summary>
     public enum ResidentKeyRequirement { Discouraged = 0, Preferred = 1, Required = 2 }
 
-    /// <summary>User verification requirement.</summary>
     public enum UserVerificationRequirement { Discouraged = 0, Preferred = 1, Required = 2 }
 
-    /// <summary>Attestation conveyance preference.</summary>
     public enum AttestationConveyancePreference { None = 0, Indirect = 1, Direct = 2, Enterprise = 3 }
 }
 
@@ -35,12 +32,10 @@ namespace WebAuthn.Net.Services.Serialization.Cose.Models.Enums
 
 namespace WebAuthn.Net.Services.Serialization.Cose.Models.Enums.EC2
 {
-    /// <summary>COSE EC2 curves.</summary>
     public enum CoseEc2EllipticCurve { P256 = 1, P384 = 2, P521 = 3 }
 }
 
 namespace WebAuthn.Net.Services.Serialization.Cose.Models.Enums.OKP
 {
-    /// <summary>COSE OKP curves.</summary>
     public enum CoseOkpEllipticCurve { Ed25519 = 6 }
 }
