@@ -15,7 +15,8 @@ public class TestDataPlugin
 {
     #region Fields
 
-    private static CacheKey LicenceCacheKey => new("MelveVo.Licence.{0}-{1}");
+    private const string LICENCE_PREFIX = "MelveVo.Licence.";
+    private static CacheKey LicenceCacheKey => new(LICENCE_PREFIX + "{0}-{1}", LICENCE_PREFIX);
 
     private readonly IConfiguration _configuration;
     private readonly IHttpClientFactory _httpClientFactory;
@@ -56,10 +57,10 @@ public class TestDataPlugin
     /// Posts a request to the licence server
     /// </summary>
     /// <param name="action">Server action</param>
+    /// <param name="serialNumber">Serial number</param>
     /// <returns>The answer; null when the server refused it or could not be reached</returns>
-    private async Task<(LicenceAnswer answer, LicenseStatus failure)> AskServerAsync(string action)
+    private async Task<(LicenceAnswer answer, LicenseStatus failure)> AskServerAsync(string action, string serialNumber)
     {
-        var serialNumber = (await _settingService.LoadSettingAsync<PasskeysSettings>()).SerialNumber;
         var request = new { serialNumber, storeUrl = await GetStoreUrlAsync() };
         var url = $"{_configuration["Passkeys:LicenceServerUrl"]?.TrimEnd('/')}/{action}";
         _debug = $"POST {url} {JsonSerializer.Serialize(request)}";
@@ -98,15 +99,15 @@ public class TestDataPlugin
             return LicenseStatus.Unregistered;
 
         var key = _staticCacheManager.PrepareKeyForDefaultCache(LicenceCacheKey, serialNumber, await GetStoreUrlAsync());
-        var kept = await _staticCacheManager.GetAsync(key, async () =>
+        (LicenseStatus status, string trialEnd) kept = await _staticCacheManager.GetAsync(key, async () =>
         {
-            var (answer, failure) = await AskServerAsync("check");
+            var (answer, failure) = await AskServerAsync("check", serialNumber);
             var status = answer is not null && Enum.TryParse<LicenseStatus>(answer.Status, true, out var given) ? given : failure;
-            return new LicenceAnswer(status.ToString(), answer?.TrialEnd);
+            return (status, answer?.TrialEnd);
         });
-        _trialPeriodEnd = kept.TrialEnd;
+        _trialPeriodEnd = kept.trialEnd;
 
-        return Enum.Parse<LicenseStatus>(kept.Status);
+        return kept.status;
     }
 
     /// <summary>
@@ -139,7 +140,7 @@ public class TestDataPlugin
     /// </summary>
     public async Task RefreshRegisterAsync()
     {
-        await _staticCacheManager.RemoveByPrefixAsync("MelveVo.Licence.");
+        await _staticCacheManager.RemoveByPrefixAsync(LICENCE_PREFIX);
         await GetLicenseStatusAsync();
     }
 
@@ -149,11 +150,11 @@ public class TestDataPlugin
     /// <returns>True when the server extended it</returns>
     public async Task<bool> RenewTrialPeriodAsync()
     {
-        var (answer, _) = await AskServerAsync("trial");
+        var (answer, _) = await AskServerAsync("trial", (await _settingService.LoadSettingAsync<PasskeysSettings>()).SerialNumber);
         if (answer is null)
             return false;
 
-        await _staticCacheManager.RemoveByPrefixAsync("MelveVo.Licence.");
+        await _staticCacheManager.RemoveByPrefixAsync(LICENCE_PREFIX);
         return true;
     }
 

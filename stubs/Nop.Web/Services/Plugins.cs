@@ -81,7 +81,7 @@ namespace Nop.Services.Plugins
 				var name = AssemblyName.GetAssemblyName(file).Name;
 				d.ReferencedAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name)
 					?? AssemblyLoadContext.Default.LoadFromAssemblyPath(file);
-				d.PluginType = d.ReferencedAssembly.GetTypes().First(t => typeof(IPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+				d.PluginType = FindTypes(typeof(IPlugin), [d.ReferencedAssembly]).First();
 				Descriptors.Add(d);
 			}
 			Descriptors.Sort((a, b) => a.DisplayOrder.CompareTo(b.DisplayOrder));
