@@ -20,7 +20,11 @@ public class Store : WebApplicationFactory<Program>
         builder.UseSetting("ConnectionStrings:Nop", $"Data Source={Path.Combine(DataFolder, "nop.db")}");
         builder.UseSetting("Passkeys:LicenceServerUrl", "http://localhost/licence-server/");
         // the licence client reaches the store's stand-in licence server inside the test server
-        builder.ConfigureTestServices(services => services.AddHttpClient("TestDataPlugin").ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
+        builder.ConfigureTestServices(services =>
+        {
+            services.AddHttpClient("TestDataPlugin").ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler());
+            services.AddControllersWithViews().AddApplicationPart(typeof(Store).Assembly);
+        });
     }
 
     public Browser Browser(string host = "localhost") =>
