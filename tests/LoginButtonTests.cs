@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using Jint;
 using Microsoft.AspNetCore.Mvc;
 
@@ -46,9 +45,7 @@ public class LoginButtonTests(Store store)
         await browser.GetAsync("/");
         string Post(string url, string token, string body)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-            request.Headers.Add("RequestVerificationToken", token);
-            using var response = browser.Client.SendAsync(request).GetAwaiter().GetResult();
+            using var response = browser.PostJsonAsync(url, body, token).GetAwaiter().GetResult();
             return response.IsSuccessStatusCode ? response.Content.ReadAsStringAsync().GetAwaiter().GetResult() : null;
         }
         return await Task.Run(() =>

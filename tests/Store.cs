@@ -97,12 +97,12 @@ public partial class Browser(HttpClient client)
     }
 
     /// <summary>
-    /// Posts JSON with the antiforgery token in the header, as the plug-in's scripts do
+    /// Posts JSON with the antiforgery token in the header, as the plug-in's scripts do; the last page's token unless one is given
     /// </summary>
-    public async Task<HttpResponseMessage> PostJsonAsync(string url, string json)
+    public async Task<HttpResponseMessage> PostJsonAsync(string url, string json, string token = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-        request.Headers.Add("RequestVerificationToken", Token);
+        request.Headers.Add("RequestVerificationToken", token ?? Token);
         return await Client.SendAsync(request);
     }
 
