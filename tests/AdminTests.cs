@@ -108,7 +108,8 @@ public class AdminTests(Store store)
         await guest.PostJsonAsync("/passkeyspublic/createauthenticationoptions", "{}");
         var admin = await store.AdminAsync();
         Assert.Contains("CreateAuthenticationOptions", (await admin.GetAsync("/Admin/PasskeysSettings/GetLogFile")).html);
-        await admin.PostAsync("/Admin/PasskeysSettings/Configure", "/Admin/PasskeysSettings/ClearLogFile");
+        using (var cleared = await admin.PostAsync("/Admin/PasskeysSettings/Configure", "/Admin/PasskeysSettings/ClearLogFile"))
+            Assert.Equal("/Admin/PasskeysSettings/Configure", cleared.Headers.Location.OriginalString);
         Assert.DoesNotContain("CreateAuthenticationOptions", (await admin.GetAsync("/Admin/PasskeysSettings/GetLogFile")).html);
     }
 

@@ -24,7 +24,11 @@ public class LicenceTests(Store store)
         // the widgets still show: only an expired licence or trial hides them
         Assert.Equal(HttpStatusCode.InternalServerError, (await store.Browser().GetAsync("/login")).status);
 
-        Assert.Equal(HttpStatusCode.Redirect, (await admin.GetAsync("/Admin/PasskeysSettings/ExtendTrial")).status);
+        using (var extended = await admin.Client.GetAsync("/Admin/PasskeysSettings/ExtendTrial"))
+        {
+            Assert.Equal(HttpStatusCode.Redirect, extended.StatusCode);
+            Assert.Equal("/Admin/PasskeysSettings/Configure", extended.Headers.Location.OriginalString);
+        }
         (_, html) = await admin.GetAsync("/Admin/PasskeysSettings/Configure");
         Assert.Contains("The licence server refused the request (403)", html);
         await store.ConfigureAsync();

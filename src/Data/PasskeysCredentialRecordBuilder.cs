@@ -14,6 +14,8 @@ public class PasskeysCredentialRecordBuilder : NopEntityBuilder<PasskeysCredenti
             .WithColumn(nameof(PasskeysCredentialRecord.Id))
             .AsInt32()
             .NotNullable()
+            .PrimaryKey()
+            .Identity()
             .WithColumn(nameof(PasskeysCredentialRecord.RpId))
             .AsString(256)
             .NotNullable()

@@ -1,5 +1,4 @@
 // Stand-in for nopCommerce: the data layer (SQLite through linq2db, repository, table names, schema builders, migrations).
-using System.Data;
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -117,13 +116,8 @@ namespace Nop.Data.Extensions
 				((IEntityBuilder)Activator.CreateInstance(builderType)).MapEntity(builder);
 
 			var columns = builder.Expression.Columns;
-			var id = columns.FirstOrDefault(c => c.Name == nameof(BaseEntity.Id));
-			if (id == null)
+			if (!columns.Any(c => c.Name == nameof(BaseEntity.Id)))
 				builder.WithColumn(nameof(BaseEntity.Id)).AsInt32().PrimaryKey().Identity();
-			else
-			{
-				id.Type = DbType.Int32; id.IsPrimaryKey = true; id.IsIdentity = true; id.IsNullable = false;
-			}
 
 			foreach (var p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead && p.CanWrite))
 			{
