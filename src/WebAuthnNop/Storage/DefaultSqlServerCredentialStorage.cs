@@ -96,11 +96,11 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
    /// </summary>
    /// <param name="id">Record id</param>
    /// <param name="credential">The credential to convert</param>
-   /// <param name="guId">The public id</param>
+   /// <param name="guidId">The public id</param>
    /// <param name="createdAt">The date time when the credential was created</param>
    /// <param name="updatedAt">The date time when the credential was updated</param>
    /// <returns>Nop passkeys credential record</returns>
-   private async Task<PasskeysCredentialRecord> ToCustomerAlert(int id, UserCredentialRecord credential, Guid guId,
+   private async Task<PasskeysCredentialRecord> ToPasskeysCredentialRecordAsync(int id, UserCredentialRecord credential, Guid guidId,
       DateTimeOffset createdAt, DateTimeOffset updatedAt)
    {
       ArgumentNullException.ThrowIfNull(credential);
@@ -121,7 +121,7 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
          Id = id,
          StoreId = (await StoreContext.GetCurrentStoreAsync()).Id,
          CustomerId = customerId,
-         GuidId = guId,
+         GuidId = guidId,
          RpId = credential.RpId,
          CredentialId = credential.CredentialRecord.Id,
          Type = (int)credential.CredentialRecord.Type,
@@ -154,27 +154,27 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
    /// <summary>
    /// Converts Nop passkeys credential record to credential record.
    /// </summary>
-   /// <param name="passkeyAlert">Nop passkeys credential record</param>
+   /// <param name="passkey">Nop passkeys credential record</param>
    /// <param name="credential">The created credential</param>
    /// <returns><see langword="true" /> if the credential was created; otherwise <see langword="false" /></returns>
-   private bool TryToCredentialRecord(PasskeysCredentialRecord passkeyAlert,
+   private bool TryToCredentialRecord(PasskeysCredentialRecord passkey,
       out UserCredentialRecord? credential)
    {
       credential = null;
 
-      var type = (PublicKeyCredentialType)passkeyAlert.Type;
+      var type = (PublicKeyCredentialType)passkey.Type;
       if (!Enum.IsDefined(type))
       {
          return false;
       }
 
-      var kty = (CoseKeyType)passkeyAlert.Kty;
+      var kty = (CoseKeyType)passkey.Kty;
       if (!Enum.IsDefined(kty))
       {
          return false;
       }
 
-      var alg = (CoseAlgorithm)passkeyAlert.Alg;
+      var alg = (CoseAlgorithm)passkey.Alg;
       if (!Enum.IsDefined(alg))
       {
          return false;
@@ -188,47 +188,47 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
       {
          case CoseKeyType.EC2:
          {
-            if (passkeyAlert.Ec2Crv is null)
+            if (passkey.Ec2Crv is null)
             {
                return false;
             }
 
-            var crv = (CoseEc2EllipticCurve)passkeyAlert.Ec2Crv;
+            var crv = (CoseEc2EllipticCurve)passkey.Ec2Crv;
 
-            if (!Enum.IsDefined(crv) || passkeyAlert.Ec2X is null || passkeyAlert.Ec2Y is null)
+            if (!Enum.IsDefined(crv) || passkey.Ec2X is null || passkey.Ec2Y is null)
             {
                return false;
             }
 
-            ec2Record = new CredentialPublicKeyEc2ParametersRecord(crv, passkeyAlert.Ec2X, passkeyAlert.Ec2Y);
+            ec2Record = new CredentialPublicKeyEc2ParametersRecord(crv, passkey.Ec2X, passkey.Ec2Y);
             break;
          }
          case CoseKeyType.RSA:
          {
-            if (passkeyAlert.RsaModulusN is null || passkeyAlert.RsaExponentE is null)
+            if (passkey.RsaModulusN is null || passkey.RsaExponentE is null)
             {
                return false;
             }
 
-            rsaRecord = new CredentialPublicKeyRsaParametersRecord(passkeyAlert.RsaModulusN,
-                passkeyAlert.RsaExponentE);
+            rsaRecord = new CredentialPublicKeyRsaParametersRecord(passkey.RsaModulusN,
+                passkey.RsaExponentE);
             break;
          }
          case CoseKeyType.OKP:
          {
-            if (passkeyAlert.OkpCrv is null)
+            if (passkey.OkpCrv is null)
             {
                return false;
             }
 
-            var crv = (CoseOkpEllipticCurve)passkeyAlert.OkpCrv;
+            var crv = (CoseOkpEllipticCurve)passkey.OkpCrv;
 
-            if (!Enum.IsDefined(crv) || passkeyAlert.OkpX is null )
+            if (!Enum.IsDefined(crv) || passkey.OkpX is null )
             {
                return false;
             }
 
-            okpRecord = new CredentialPublicKeyOkpParametersRecord(crv, passkeyAlert.OkpX);
+            okpRecord = new CredentialPublicKeyOkpParametersRecord(crv, passkey.OkpX);
             break;
          }
          default:
@@ -241,10 +241,10 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       var transports = Array.Empty<AuthenticatorTransport>();
 
-      if (!string.IsNullOrEmpty(passkeyAlert.Transports))
+      if (!string.IsNullOrEmpty(passkey.Transports))
       {
          int[]? publicKeyCredentialTransports =
-            JsonSerializer.Deserialize<int[]>(passkeyAlert.Transports);
+            JsonSerializer.Deserialize<int[]>(passkey.Transports);
 
          if (publicKeyCredentialTransports is { Length: > 0 })
          {
@@ -264,20 +264,20 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
          }
       }
 
-      if (passkeyAlert.SignCount > uint.MaxValue || passkeyAlert.SignCount < uint.MinValue)
+      if (passkey.SignCount > uint.MaxValue || passkey.SignCount < uint.MinValue)
       {
          return false;
       }
 
-      var signCount = (uint)passkeyAlert.SignCount;
+      var signCount = (uint)passkey.SignCount;
 
-      var credentialRecord = new CredentialRecord(type, passkeyAlert.CredentialId, publicKey, signCount, transports,
-         passkeyAlert.UvInitialized, passkeyAlert.BackupEligible, passkeyAlert.BackupState,
-         passkeyAlert.AttestationObject, passkeyAlert.AttestationClientDataJson);
+      var credentialRecord = new CredentialRecord(type, passkey.CredentialId, publicKey, signCount, transports,
+         passkey.UvInitialized, passkey.BackupEligible, passkey.BackupState,
+         passkey.AttestationObject, passkey.AttestationClientDataJson);
 
-      var myIntData = BitConverter.GetBytes(passkeyAlert.CustomerId);
+      var userHandle = BitConverter.GetBytes(passkey.CustomerId);
 
-      credential = new UserCredentialRecord(myIntData, passkeyAlert.RpId, null, credentialRecord);
+      credential = new UserCredentialRecord(userHandle, passkey.RpId, null, credentialRecord);
 
       return true;
    }
@@ -316,7 +316,6 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       NopPublicKeyCredentialDescriptor[] orderedCredentialMaps = credentialMaps
          .OrderByDescending(x => x.CreatedAtUnixTime)
-         .ToList()
          .ToArray();
 
       var existing = new PublicKeyCredentialDescriptor[orderedCredentialMaps.Length];
@@ -395,11 +394,9 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       var id = GuidGenerator.Generate();
 
-      DateTimeOffset dt = TimeProvider.GetPreciseUtcDateTime();
+      DateTimeOffset createdAt = TimeProvider.GetPreciseUtcDateTime();
 
-      DateTimeOffset createdAt = dt;
-
-      PasskeysCredentialRecord newCredentialMap = await ToCustomerAlert(0, credential, id, createdAt, dt);
+      PasskeysCredentialRecord newCredentialMap = await ToPasskeysCredentialRecordAsync(0, credential, id, createdAt, createdAt);
 
       await PasskeysCredentialService.InsertPasskeysCredentialRecordAsync(newCredentialMap);
 
@@ -436,7 +433,7 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       DateTimeOffset updatedAt = TimeProvider.GetPreciseUtcDateTime();
 
-      PasskeysCredentialRecord newCredentialMap = await ToCustomerAlert(credentialMap.Id, credential, credentialMap.GuidId,
+      PasskeysCredentialRecord newCredentialMap = await ToPasskeysCredentialRecordAsync(credentialMap.Id, credential, credentialMap.GuidId,
          credentialMap.CreatedOnUtc, updatedAt);
 
       newCredentialMap.CreatedAtUnixTime = credentialMap.CreatedAtUnixTime;
