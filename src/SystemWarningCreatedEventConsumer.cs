@@ -16,10 +16,10 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
     /// <summary>
     /// Ctor
     /// </summary>
-    /// <param name="vsn">Licence data</param>
-    public SystemWarningCreatedEventConsumer(TestDataPlugin vsn)
+    /// <param name="testDataPlugin">Licence data</param>
+    public SystemWarningCreatedEventConsumer(TestDataPlugin testDataPlugin)
     {
-        _TestData = vsn;
+        _TestData = testDataPlugin;
     }
     #endregion
 

@@ -34,7 +34,7 @@ public class PasskeysAdminController : BaseAdminController
         ILocalizationService localizationService,
         INotificationService notificationService,
         PasskeysSettings passkeysSettings,
-        TestDataPlugin vsn,
+        TestDataPlugin testDataPlugin,
         ZENDATRALogger zendatraLogger)
     {
         _passkeysCredentialAdminModelFactory = passkeysCredentialAdminModelFactory;
@@ -42,7 +42,7 @@ public class PasskeysAdminController : BaseAdminController
         _localizationService = localizationService;
         _notificationService = notificationService;
         _passkeysSettings = passkeysSettings;
-        _testData = vsn;
+        _testData = testDataPlugin;
         _showDebugInfo = _passkeysSettings.showDebugInfo;
         _logger = zendatraLogger;
     }
@@ -70,9 +70,9 @@ public class PasskeysAdminController : BaseAdminController
 
     #region - Actions - 
 
-    private string T(string message)
+    private string GetViewPath(string viewName)
     {
-        return Constants.PASSKEYS_VIEW + message + Constants.RAZOR_EXTENSION;
+        return Constants.PASSKEYS_VIEW + viewName + Constants.RAZOR_EXTENSION;
     }
 
     [CheckPermission(StandardPermission.Customers.CUSTOMERS_CREATE_EDIT_DELETE)]
@@ -80,9 +80,9 @@ public class PasskeysAdminController : BaseAdminController
     {
         var model = await _passkeysCredentialAdminModelFactory.PreparePasskeysCredentialSearchModelAsync(new PasskeysCredentialSearchModel());
 
-        await MovedToAdminItemAsync();
+        await DisplayLicenceMessageAsync();
 
-        return View(T("PasskeysCredentialList"), model);
+        return View(GetViewPath("PasskeysCredentialList"), model);
     }
 
     [HttpPost]
@@ -116,10 +116,10 @@ public class PasskeysAdminController : BaseAdminController
         return Json(model);
     }
 
-    private async Task MovedToAdminItemAsync()
+    private async Task DisplayLicenceMessageAsync()
     {
-        var m = await _testData.GetMessageAboutLicenceAsync();
-        if (!string.IsNullOrEmpty(m)) { DisplayErrorMessage(m); }
+        var message = await _testData.GetMessageAboutLicenceAsync();
+        if (!string.IsNullOrEmpty(message)) { DisplayErrorMessage(message); }
     }
 
     #endregion

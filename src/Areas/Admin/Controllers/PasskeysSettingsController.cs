@@ -35,8 +35,8 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
             ILocalizationService localizationService,
             INotificationService notificationService,
             Nop.Core.IStoreContext storeContext,
-            TestDataPlugin vsn,
-            Logger.ZENDATRALogger fnsLogger)
+            TestDataPlugin testDataPlugin,
+            Logger.ZENDATRALogger zendatraLogger)
         {
             _settingService = settingService;
             _staticCacheManager = staticCacheManager;
@@ -44,9 +44,9 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
             _localizationService = localizationService;
             _notificationService = notificationService;
             _storeContext = storeContext;
-            _testData = vsn;
+            _testData = testDataPlugin;
             showDebugInfo = false;
-            _logger = fnsLogger;
+            _logger = zendatraLogger;
         }
 
         private async Task DebugLogAsync(string message)
