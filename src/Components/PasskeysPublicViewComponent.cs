@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
         private readonly TestDataPlugin _testDataPlugin;
         private readonly ZENDATRALogger _zendatraLogger;
         private readonly ILogger _logger;
-        private bool _isLogetToFile;
+        private bool _isLoggingToFile;
 
         #endregion
 
@@ -60,7 +60,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
             _zendatraLogger = zendatraLogger;
             _logger = logger;
 
-            _isLogetToFile = _passkeysSettings.showDebugInfo;
+            _isLoggingToFile = _passkeysSettings.showDebugInfo;
         }
 
         #endregion
@@ -88,7 +88,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
 
         private async Task LogAsync(string message)
         {
-            if (!_isLogetToFile)
+            if (!_isLoggingToFile)
                 return;
 
             await _zendatraLogger.LogMessageAsync(message);
@@ -108,7 +108,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
 
             SetCookies();
 
-            return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"SolicitationMessagePopUp"), model);
+            return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync("SolicitationMessagePopUp"), model);
         }
 
         #endregion
@@ -175,7 +175,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
 
             if (widgetZone == PublicWidgetZones.LoginBottom)
             {
-                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"LoginButton"));
+                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync("LoginButton"));
             }
 
             var currentCustomer = await _workContext.GetCurrentCustomerAsync();
@@ -187,7 +187,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
 
             if (widgetZone == PublicWidgetZones.AccountNavigationAfter)
             {
-                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"CustomerPasskey"));
+                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync("CustomerPasskey"));
             }
 
             var store = await _storeContext.GetCurrentStoreAsync();
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Components
                 var model = new SolicitationMessageModel();
                 model.SolicitationMessage = solicitationMessage;
 
-                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync($"SolicitationMessage"),model);
+                return await ViewAsync(await ResolveViewPathHelper.GetViewPathAsync("SolicitationMessage"),model);
             }
 
             return await PopUpMessageAsync();

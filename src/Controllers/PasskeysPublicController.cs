@@ -113,7 +113,7 @@ public class PasskeysPublicController : BasePublicController
         <bool> IsCurrentUserAuthenticatedAsync(
         Customer customer)
     {
-        return await Task.FromResult(_workContext.OriginalCustomerIfImpersonated == null && await IsCurrentUserRegisteredAsync(customer));
+        return _workContext.OriginalCustomerIfImpersonated == null && await IsCurrentUserRegisteredAsync(customer);
     }
 
     private static string GetPublicUserName(Customer customer)
@@ -230,11 +230,11 @@ public class PasskeysPublicController : BasePublicController
                     store.Name),
                 cancellationToken);
 
-        double procesTime = (DateTime.UtcNow - startTime).TotalMilliseconds;
+        double processTime = (DateTime.UtcNow - startTime).TotalMilliseconds;
 
         if (_showDebugInfo)
         {
-            await LogMessagesAsync($"Registration ceremony began with ID: {result.RegistrationCeremonyId} in {procesTime} milliseconds.");
+            await LogMessagesAsync($"Registration ceremony began with ID: {result.RegistrationCeremonyId} in {processTime} milliseconds.");
         }
 
         await HttpContext.Session.SetAsync<string>(
@@ -432,8 +432,8 @@ public class PasskeysPublicController : BasePublicController
                     cancellationToken);
         }
 
-        byte[] array = result.Ok.UserHandle;
-        if (array == null || array.Length != 4)
+        byte[] userHandle = result.Ok.UserHandle;
+        if (userHandle == null || userHandle.Length != 4)
         {
             ModelState.AddModelError(
                 string.Empty, "Invalid username or password");
@@ -442,7 +442,7 @@ public class PasskeysPublicController : BasePublicController
         }
 
         int customerId = BitConverter
-            .ToInt32(result.Ok.UserHandle,
+            .ToInt32(userHandle,
                  0);
 
         Customer? customer = await _customerService

@@ -7,7 +7,7 @@ using Nop.Services.Security;
 
 namespace MelveVo.Plugin.Misc.Passkeys.Components.Admin;
 
-[ViewComponent(Name = $"PasskeysAdmin")]
+[ViewComponent(Name = "PasskeysAdmin")]
 public class PasskeysAdminViewComponent : NopViewComponent
 {
     #region Fields
@@ -30,9 +30,9 @@ public class PasskeysAdminViewComponent : NopViewComponent
 
     #region Utilities
 
-    private string GetViewComponentPath(string Path)
+    private string GetViewComponentPath(string viewName)
     {
-        return $"~/Plugins/{PasskeysDefaults.PROVIDER_SYSTEM_NAME}/Areas/Admin/Views/" + Path + ".cshtml";
+        return $"~/Plugins/{PasskeysDefaults.PROVIDER_SYSTEM_NAME}/Areas/Admin/Views/" + viewName + ".cshtml";
     }
 
     #endregion

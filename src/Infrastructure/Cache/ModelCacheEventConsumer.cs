@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Infrastructure.Cache
         /// <summary>
         /// Gets the passkeys cache keys pattern
         /// </summary>
-        public const string Passkeys_Pattern_PrefixCacheKey = $"MelveVo.Passkeys.";
+        public const string Passkeys_Pattern_PrefixCacheKey = "MelveVo.Passkeys.";
 
         #region Themes
 
