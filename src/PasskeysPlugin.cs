@@ -25,7 +25,7 @@ public class PasskeysPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     #region Fields
 
     private readonly IWebHelper _webHelper;
-    private readonly PasskeysSettings _PasskeysSettings;
+    private readonly PasskeysSettings _passkeysSettings;
 
     #endregion
 
@@ -34,7 +34,7 @@ public class PasskeysPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     public PasskeysPlugin(IWebHelper webHelper, PasskeysSettings passkeysSettings)
     {
         _webHelper = webHelper;
-        _PasskeysSettings = passkeysSettings;
+        _passkeysSettings = passkeysSettings;
     }
 
     #endregion
@@ -59,11 +59,11 @@ public class PasskeysPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         {
             AdminWidgetZones.CustomerDetailsBlock
         };
-        if (_PasskeysSettings.Enabled)
+        if (_passkeysSettings.Enabled)
         {
             zones.Add(PublicWidgetZones.LoginBottom);
 
-            if (_PasskeysSettings.EnablePopUpPageMessage)
+            if (_passkeysSettings.EnablePopUpPageMessage)
                 zones.Add(PublicWidgetZones.BodyEndHtmlTagBefore);
             else
                 zones.Add(PublicWidgetZones.RegisterBottom);
@@ -107,7 +107,7 @@ public class PasskeysPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             EnablePopUpPageMessage = true,
             SerialNumber = "",
             showDebugInfo = false,
-            Version = 105,
+            Version = PluginLog.ReleaseVersion,
         });
 
         var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>();
@@ -144,13 +144,13 @@ public class PasskeysPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     {
         await InstallLocaleResources.UpdateAsync();
 
-        var sttingService = EngineContext.Current.Resolve<ISettingService>();
+        var settingService = EngineContext.Current.Resolve<ISettingService>();
         var settings = EngineContext.Current.Resolve<PasskeysSettings>();
 
-        if (settings.Version < 105)
+        if (settings.Version < PluginLog.ReleaseVersion)
         {
-            settings.Version = 105;
-            await sttingService.SaveSettingAsync(settings);
+            settings.Version = PluginLog.ReleaseVersion;
+            await settingService.SaveSettingAsync(settings);
         }        
     }
     #endregion
