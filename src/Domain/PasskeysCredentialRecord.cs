@@ -11,8 +11,8 @@ namespace MelveVo.Plugin.Misc.Passkeys.Domain
         public int CustomerId { get; set; }
         public Guid GuidId { get; set; }
 
-        public string RpId { get; set; } = null!;
-        public byte[] CredentialId { get; set; } = null!;
+        public string RpId { get; set; }
+        public byte[] CredentialId { get; set; }
 
         // WebAuthnCredential — top-level
         public int Type { get; set; }

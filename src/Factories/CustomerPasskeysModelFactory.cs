@@ -64,7 +64,7 @@ public class CustomerPasskeysModelFactory : ICustomerPasskeysModelFactory
         // Entries keep the order the search returns. CreatedOnUtc is marked as UTC so it is
         // shifted into the customer's local time.
         foreach (var record in records)
-            model.RedistrationInfoList.Add(new CustomerPasskeysModel.RedistrationInfoModel()
+            model.RegistrationInfoList.Add(new CustomerPasskeysModel.RegistrationInfoModel()
             { Id = record.Id, CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(record.CreatedOnUtc, DateTimeKind.Utc)});
 
         return model;

@@ -20,7 +20,7 @@ public record CustomerPasskeysModel : BaseNopModel
     /// <summary>
     /// Gets or sets a registration info list
     /// </summary>
-    public IList<RedistrationInfoModel> RedistrationInfoList { get; set; }
+    public IList<RegistrationInfoModel> RegistrationInfoList { get; set; }
 
     /// <summary>
     /// Gets or sets a customer email
@@ -33,7 +33,7 @@ public record CustomerPasskeysModel : BaseNopModel
 
     public CustomerPasskeysModel()
     {
-        RedistrationInfoList = [];
+        RegistrationInfoList = [];
     }
 
     #endregion
@@ -41,9 +41,9 @@ public record CustomerPasskeysModel : BaseNopModel
     #region Complex model
 
     /// <summary>
-    /// Represents a customer redistration info model model
+    /// Represents a customer registration info model
     /// </summary>
-    public record RedistrationInfoModel : BaseNopEntityModel
+    public record RegistrationInfoModel : BaseNopEntityModel
     {
         #region Properties
 

@@ -57,7 +57,7 @@ public class PasskeysAdminViewComponent : NopViewComponent
             return Content("");
         }
 
-        var model = await _passkeysCredentialAdminModelFactory.PrepareTabContentSearchModellAsync(customerId);
+        var model = await _passkeysCredentialAdminModelFactory.PrepareTabContentSearchModelAsync(customerId);
            
         return await base.ViewAsync(GetViewComponentPath("CustomerDetailsContent"), model);
     }

@@ -7,7 +7,7 @@ public class DefaultSqlServerContext : IWebAuthnContext
 {
     public DefaultSqlServerContext(HttpContext httpContext)
     {
-        ArgumentNullException.ThrowIfNull(httpContext, nameof(httpContext));
+        ArgumentNullException.ThrowIfNull(httpContext);
         HttpContext = httpContext;
     }
 

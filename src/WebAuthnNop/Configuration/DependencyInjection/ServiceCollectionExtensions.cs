@@ -26,7 +26,7 @@ public static class ServiceCollectionExtensions
         Action<DefaultCookieRegistrationCeremonyStorageOptions>? configureRegistration = null,
         Action<DefaultCookieAuthenticationCeremonyStorageOptions>? configureAuthentication = null)
     {
-        ArgumentNullException.ThrowIfNull(services, nameof(services));
+        ArgumentNullException.ThrowIfNull(services);
 
         IWebAuthnBuilder<DefaultSqlServerContext> builder = services
             .AddWebAuthnCore<DefaultSqlServerContext>(configure, configureFidoHttpClientBuilder, configureBackgroundIngest)

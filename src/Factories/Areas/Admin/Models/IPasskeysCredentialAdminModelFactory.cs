@@ -25,7 +25,7 @@ public interface IPasskeysCredentialAdminModelFactory
     /// <param name="passkeysCredentialRecord">Passkeys credential record</param>
     /// <returns>Passkeys credential model</returns>
     Task<PasskeysCredentialModel> PreparePasskeysCredentialModelAsync(PasskeysCredentialRecord passkeysCredentialRecord);
-    Task<TabContentSearchModel> PrepareTabContentSearchModellAsync(int customerId);
+    Task<TabContentSearchModel> PrepareTabContentSearchModelAsync(int customerId);
     Task<PasskeysCredentialListModel> PreparePasskeysCredentialListModelAsync(TabContentSearchModel searchModel);
     #endregion
 }

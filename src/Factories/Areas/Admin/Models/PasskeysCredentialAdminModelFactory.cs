@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Factories.Areas.Admin.Models
         /// A task that represents the asynchronous operation
         /// The task result contains the tab content search model
         /// </returns>
-        public virtual async Task<TabContentSearchModel> PrepareTabContentSearchModellAsync(int customerId)
+        public virtual async Task<TabContentSearchModel> PrepareTabContentSearchModelAsync(int customerId)
         {
             var searchModel = new TabContentSearchModel()
             {

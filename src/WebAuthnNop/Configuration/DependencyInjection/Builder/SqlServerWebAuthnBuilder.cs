@@ -9,7 +9,7 @@ public class SqlServerWebAuthnBuilder<TContext> : ISqlServerWebAuthnBuilder<TCon
 {
     public SqlServerWebAuthnBuilder(IServiceCollection services)
     {
-        ArgumentNullException.ThrowIfNull(services, nameof(services));
+        ArgumentNullException.ThrowIfNull(services);
         Services = services;
     }
 
