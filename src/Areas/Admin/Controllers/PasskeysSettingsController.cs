@@ -70,9 +70,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
 
         private string GetViewPath(string name)
         {
-            string plugin = "Misc.Passkeys";
-            string controller = "PluginsTemplate";
-            return $"~/Plugins/"+plugin+"/Areas/Admin/Views/"+controller+"/"+name+".cshtml";
+            return $"~/Plugins/{PasskeysDefaults.PROVIDER_SYSTEM_NAME}/Areas/Admin/Views/PluginsTemplate/{name}.cshtml";
         }
 
         private async Task DisplayMessageForLicTrialApi()
