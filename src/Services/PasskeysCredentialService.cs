@@ -8,23 +8,23 @@ using Nop.Data;
 namespace MelveVo.Plugin.Misc.Passkeys.Services;
 
 /// <summary>
-/// PasskeysCredentialMap service
+/// Passkeys credential service
 /// </summary>
 public class PasskeysCredentialService : IPasskeysCredentialService
 {
     #region Fields
 
-    private readonly IRepository<PasskeysCredentialRecord> _passkeysCredentialMapRepository;
+    private readonly IRepository<PasskeysCredentialRecord> _passkeysCredentialRecordRepository;
     private readonly IStaticCacheManager _staticCacheManager;
 
     #endregion
 
     #region Ctor
 
-    public PasskeysCredentialService(IRepository<PasskeysCredentialRecord> passkeysCredentialMapRepository,
+    public PasskeysCredentialService(IRepository<PasskeysCredentialRecord> passkeysCredentialRecordRepository,
         IStaticCacheManager staticCacheManager)
     {
-        _passkeysCredentialMapRepository = passkeysCredentialMapRepository;
+        _passkeysCredentialRecordRepository = passkeysCredentialRecordRepository;
         _staticCacheManager = staticCacheManager;
     }
 
@@ -47,7 +47,7 @@ public class PasskeysCredentialService : IPasskeysCredentialService
         int customerId = 0, DateTime? createdFromUtc = null,
         DateTime? createdToUtc = null, int pageIndex = 0, int pageSize = int.MaxValue)
     {
-        var query = _passkeysCredentialMapRepository.Table;
+        var query = _passkeysCredentialRecordRepository.Table;
 
         if (storeId > 0)
             query = query.Where(i => i.StoreId == storeId);
@@ -81,57 +81,57 @@ public class PasskeysCredentialService : IPasskeysCredentialService
         var key = _staticCacheManager
             .PrepareKeyForDefaultCache(ModelCacheEventConsumer.Passkeys_Exists_CacheKey, storeId, customerId);
 
-        return await _staticCacheManager.GetAsync(key, () => _passkeysCredentialMapRepository.Table.AnyAsync(i => i.StoreId == storeId && i.CustomerId == customerId));
+        return await _staticCacheManager.GetAsync(key, () => _passkeysCredentialRecordRepository.Table.AnyAsync(i => i.StoreId == storeId && i.CustomerId == customerId));
     }
 
     /// <summary>
-    /// Gets a passkeys map record
+    /// Gets a passkeys credential record
     /// </summary>
-    /// <param name="passkeysCredentialRecordId">PasskeysCredentialMap identifier</param>
-    /// <returns>PasskeysCredentialMap</returns>
+    /// <param name="passkeysCredentialRecordId">Passkeys credential record identifier</param>
+    /// <returns>Passkeys credential record</returns>
     public virtual async Task<PasskeysCredentialRecord> GetPasskeysCredentialRecordByIdAsync(
         int passkeysCredentialRecordId)
     {
         if (passkeysCredentialRecordId == 0)
             return null;
 
-        return await _passkeysCredentialMapRepository.GetByIdAsync(passkeysCredentialRecordId);
+        return await _passkeysCredentialRecordRepository.GetByIdAsync(passkeysCredentialRecordId);
     }
 
     /// <summary>
-    /// Deletes a passkeys map record
+    /// Deletes a passkeys credential record
     /// </summary>
-    /// <param name="passkeysCredentialRecord">PasskeysCredentialMap</param>
+    /// <param name="passkeysCredentialRecord">Passkeys credential record</param>
     public virtual async Task DeletePasskeysCredentialRecordAsync(PasskeysCredentialRecord passkeysCredentialRecord)
     {
         if (passkeysCredentialRecord == null)
             throw new ArgumentNullException(nameof(passkeysCredentialRecord));
 
-        await _passkeysCredentialMapRepository.DeleteAsync(passkeysCredentialRecord);
+        await _passkeysCredentialRecordRepository.DeleteAsync(passkeysCredentialRecord);
     }
 
     /// <summary>
-    /// Inserts a passkeys map record
+    /// Inserts a passkeys credential record
     /// </summary>
-    /// <param name="passkeysCredentialRecord">PasskeysCredentialMap</param>
+    /// <param name="passkeysCredentialRecord">Passkeys credential record</param>
     public virtual async Task InsertPasskeysCredentialRecordAsync(PasskeysCredentialRecord passkeysCredentialRecord)
     {
         if (passkeysCredentialRecord == null)
             throw new ArgumentNullException(nameof(passkeysCredentialRecord));
 
-        await _passkeysCredentialMapRepository.InsertAsync(passkeysCredentialRecord);
+        await _passkeysCredentialRecordRepository.InsertAsync(passkeysCredentialRecord);
     }
 
     /// <summary>
-    /// Updates the passkeys map record
+    /// Updates the passkeys credential record
     /// </summary>
-    /// <param name="passkeysCredentialRecord">PasskeysCredentialMap</param>
+    /// <param name="passkeysCredentialRecord">Passkeys credential record</param>
     public virtual async Task UpdatePasskeysCredentialRecordAsync(PasskeysCredentialRecord passkeysCredentialRecord)
     {
         if (passkeysCredentialRecord == null)
             throw new ArgumentNullException(nameof(passkeysCredentialRecord));
 
-        await _passkeysCredentialMapRepository.UpdateAsync(passkeysCredentialRecord);
+        await _passkeysCredentialRecordRepository.UpdateAsync(passkeysCredentialRecord);
     }
 
 

@@ -31,12 +31,12 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
    /// Initializes class.
    /// </summary>
    /// <param name="timeProvider">WebAuthn time provider</param>
-   /// <param name="passkeysCredentialMapRepository">The passkeys credential repository</param>
+   /// <param name="passkeysCredentialRecordRepository">The passkeys credential repository</param>
    /// <param name="passkeysCredentialService">The passkeys credential service</param>
    /// <param name="workContext">Work context</param>
    /// <param name="storeContext">Store context</param>
    public DefaultSqlServerCredentialStorage(ITimeProvider timeProvider,
-      IRepository<PasskeysCredentialRecord> passkeysCredentialMapRepository,
+      IRepository<PasskeysCredentialRecord> passkeysCredentialRecordRepository,
       IPasskeysCredentialService passkeysCredentialService, 
       IWorkContext workContext,
       IStoreContext storeContext)
@@ -44,7 +44,7 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
       ArgumentNullException.ThrowIfNull(timeProvider);
 
       TimeProvider = timeProvider;
-      PasskeysCredentialMapRepository = passkeysCredentialMapRepository;
+      PasskeysCredentialRecordRepository = passkeysCredentialRecordRepository;
       PasskeysCredentialService = passkeysCredentialService;
       WorkContext = workContext;
       StoreContext = storeContext;
@@ -55,7 +55,7 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
    /// <summary>
    /// Passkeys credential repository
    /// </summary>
-   private IRepository<PasskeysCredentialRecord> PasskeysCredentialMapRepository { get; }
+   private IRepository<PasskeysCredentialRecord> PasskeysCredentialRecordRepository { get; }
 
    /// <summary>
    /// The passkeys credential service
@@ -304,25 +304,25 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       var store = await StoreContext.GetCurrentStoreAsync();
 
-      List<NopPublicKeyCredentialDescriptor>? credentialMaps = await PasskeysCredentialMapRepository.Table
+      List<NopPublicKeyCredentialDescriptor>? storedDescriptors = await PasskeysCredentialRecordRepository.Table
             .Where(x => x.CustomerId == customerId && x.RpId == rpId && x.StoreId == store.Id)
             .Select(x => new NopPublicKeyCredentialDescriptor(x.Type, x.CredentialId, x.Transports, x.CreatedAtUnixTime))
             .ToListAsync();
 
-      if (credentialMaps is null)
+      if (storedDescriptors is null)
       {
          return [];
       }
 
-      NopPublicKeyCredentialDescriptor[] orderedCredentialMaps = credentialMaps
+      NopPublicKeyCredentialDescriptor[] orderedDescriptors = storedDescriptors
          .OrderByDescending(x => x.CreatedAtUnixTime)
          .ToArray();
 
-      var existing = new PublicKeyCredentialDescriptor[orderedCredentialMaps.Length];
+      var existing = new PublicKeyCredentialDescriptor[orderedDescriptors.Length];
 
-      for (var i = 0; i < orderedCredentialMaps.Length; i++)
+      for (var i = 0; i < orderedDescriptors.Length; i++)
       {
-         if (!orderedCredentialMaps[i].TryToPublicKeyCredentialDescriptor(out PublicKeyCredentialDescriptor descriptor))
+         if (!orderedDescriptors[i].TryToPublicKeyCredentialDescriptor(out PublicKeyCredentialDescriptor descriptor))
          {
             throw new InvalidOperationException("Failed to create a public key credential descriptor");
          }
@@ -355,15 +355,15 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       var store = await StoreContext.GetCurrentStoreAsync();
 
-      PasskeysCredentialRecord? credentialMap = await PasskeysCredentialMapRepository.Table
+      PasskeysCredentialRecord? passkey = await PasskeysCredentialRecordRepository.Table
          .FirstOrDefaultAsync(x => x.CustomerId == customerId && x.CredentialId == credentialId && x.StoreId == store.Id && x.RpId == rpId);
 
-      if (credentialMap is null)
+      if (passkey is null)
       {
          return null;
       }
 
-      if (!TryToCredentialRecord(credentialMap, out UserCredentialRecord? record))
+      if (!TryToCredentialRecord(passkey, out UserCredentialRecord? record))
       {
          throw new InvalidOperationException("Failed to convert Nop customer alert");
       }
@@ -386,7 +386,7 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       var store = await StoreContext.GetCurrentStoreAsync();
 
-      var count = await PasskeysCredentialMapRepository.Table
+      var count = await PasskeysCredentialRecordRepository.Table
          .CountAsync(x => x.CredentialId == credential.CredentialRecord.Id && x.RpId == credential.RpId && x.StoreId == store.Id);
 
       if (count > 0)
@@ -396,9 +396,9 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       DateTimeOffset createdAt = TimeProvider.GetPreciseUtcDateTime();
 
-      PasskeysCredentialRecord newCredentialMap = await ToPasskeysCredentialRecordAsync(0, credential, id, createdAt, createdAt);
+      PasskeysCredentialRecord newPasskey = await ToPasskeysCredentialRecordAsync(0, credential, id, createdAt, createdAt);
 
-      await PasskeysCredentialService.InsertPasskeysCredentialRecordAsync(newCredentialMap);
+      await PasskeysCredentialService.InsertPasskeysCredentialRecordAsync(newPasskey);
 
       return true;
    }
@@ -423,23 +423,23 @@ public class DefaultSqlServerCredentialStorage<TContext> : ICredentialStorage<TC
 
       var store = await StoreContext.GetCurrentStoreAsync();
 
-      PasskeysCredentialRecord? credentialMap = await PasskeysCredentialMapRepository.Table
+      PasskeysCredentialRecord? passkey = await PasskeysCredentialRecordRepository.Table
          .FirstOrDefaultAsync(x => x.CustomerId == customerId && x.CredentialId == credential.CredentialRecord.Id && x.RpId == credential.RpId && x.StoreId == store.Id);
 
-      if (credentialMap is null)
+      if (passkey is null)
       {
          return false;
       }
 
       DateTimeOffset updatedAt = TimeProvider.GetPreciseUtcDateTime();
 
-      PasskeysCredentialRecord newCredentialMap = await ToPasskeysCredentialRecordAsync(credentialMap.Id, credential, credentialMap.GuidId,
-         credentialMap.CreatedOnUtc, updatedAt);
+      PasskeysCredentialRecord newPasskey = await ToPasskeysCredentialRecordAsync(passkey.Id, credential, passkey.GuidId,
+         passkey.CreatedOnUtc, updatedAt);
 
-      newCredentialMap.CreatedAtUnixTime = credentialMap.CreatedAtUnixTime;
-      newCredentialMap.CreatedOnUtc = credentialMap.CreatedOnUtc;
+      newPasskey.CreatedAtUnixTime = passkey.CreatedAtUnixTime;
+      newPasskey.CreatedOnUtc = passkey.CreatedOnUtc;
 
-      await PasskeysCredentialService.UpdatePasskeysCredentialRecordAsync(newCredentialMap);
+      await PasskeysCredentialService.UpdatePasskeysCredentialRecordAsync(newPasskey);
 
       return true;
    }
