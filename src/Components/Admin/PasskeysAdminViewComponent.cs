@@ -32,7 +32,7 @@ public class PasskeysAdminViewComponent : NopViewComponent
 
     private string GetViewComponentPath(string viewName)
     {
-        return $"~/Plugins/{PasskeysDefaults.PROVIDER_SYSTEM_NAME}/Areas/Admin/Views/" + viewName + ".cshtml";
+        return Constants.PASSKEYS_VIEW + viewName + Constants.RAZOR_EXTENSION;
     }
 
     #endregion

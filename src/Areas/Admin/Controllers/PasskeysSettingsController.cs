@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Misc.Passkeys.Areas.Admin.Controllers
 
         private string GetViewPath(string name)
         {
-            return $"~/Plugins/{PasskeysDefaults.PROVIDER_SYSTEM_NAME}/Areas/Admin/Views/PluginsTemplate/{name}.cshtml";
+            return Constants.PASSKEYS_VIEW + "PluginsTemplate/" + name + Constants.RAZOR_EXTENSION;
         }
 
         private async Task DisplayMessageForLicTrialApi()
